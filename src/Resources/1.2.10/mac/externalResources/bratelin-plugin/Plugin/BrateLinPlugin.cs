@@ -15,6 +15,7 @@ namespace BrateLin
     {
         public static BrateLinPlugin? Instance { get; private set; }
         public AuthManager? Auth { get; private set; }
+        public EditorServer? EditorServer { get; private set; }
 
         public BrateLinPlugin()
         {
@@ -32,6 +33,9 @@ namespace BrateLin
 
             // Register the WebView panel so Rhino can restore it on startup
             Rhino.UI.Panels.RegisterPanel(this, typeof(WebViewPanel), "BrateLin AI", System.Drawing.SystemIcons.Application);
+            Rhino.UI.Panels.RegisterPanel(this, typeof(ResultPanel), "Nano Banana", System.Drawing.SystemIcons.Application);
+
+            EditorServer = new EditorServer();
 
             return LoadReturnCode.Success;
         }

@@ -11,7 +11,7 @@ namespace BrateLin
         private const string DefaultApiBaseUrl = "https://plugin.example";
         private const string DefaultSupportUrl = "https://discord.gg/invite-code";
 
-        public static string ApiBaseUrl => _baseUrl ??= DefaultApiBaseUrl;
+        public static string ApiBaseUrl => _baseUrl ??= BridgeHelpers.GetServerUrl();
         public static string ImageFormat => _imageFormat ??=
             (Environment.GetEnvironmentVariable("BRATELIN_IMAGE_FORMAT") is string f && !string.IsNullOrWhiteSpace(f) ? f.ToLowerInvariant() : "png");
         public static int MaxReferenceImages { get; set; } = 14;
