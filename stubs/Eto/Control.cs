@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Eto.Drawing;
-using SD = System.Drawing;
 using SWF = System.Windows.Forms;
 
 namespace Eto.Forms
@@ -47,7 +46,7 @@ namespace Eto.Forms
         static SWF.ToolTip s_toolTip;
         int _width = -1, _height = -1;
         Size _minimumSize;
-        bool _visible = true;
+        bool _visible = true, _enabled = true;
         string _toolTip;
         Color _backgroundColor;
         ContextMenu _contextMenu;
@@ -111,8 +110,8 @@ namespace Eto.Forms
 
         public bool Enabled
         {
-            get => NativeControl.Enabled;
-            set => NativeControl.Enabled = value;
+            get => _enabled;
+            set { _enabled = value; NativeControl.Enabled = value; }
         }
 
         public string ToolTip

@@ -102,7 +102,7 @@ namespace Eto.Forms
     {
         public CheckBox() : base(new SWF.CheckBox { UseMnemonic = false })
         {
-            Native.CheckStateChanged += (s, e) => CheckedChanged?.Invoke(this, EventArgs.Empty);
+            Native.CheckedChanged += (s, e) => CheckedChanged?.Invoke(this, EventArgs.Empty); // Mono raises no CheckStateChanged when Checked is set
         }
 
         SWF.CheckBox Native => (SWF.CheckBox)NativeControl;

@@ -1,12 +1,11 @@
 // Stand-in for Eto.Forms (not served here): windows, dialogs, message boxes and file pickers on Windows Forms.
-using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using SWF = System.Windows.Forms;
 
 namespace Eto.Forms
 {
-    public enum DialogResult { None, Ok, Cancel, Yes, No, Abort, Ignore, Retry }
+    public enum DialogResult { None, Ok, Cancel, Yes, No }
     public enum MessageBoxButtons { OK, YesNo }
     public enum MessageBoxType { Information, Warning }
 
@@ -39,9 +38,6 @@ namespace Eto.Forms
                 case SWF.DialogResult.Cancel: return DialogResult.Cancel;
                 case SWF.DialogResult.Yes: return DialogResult.Yes;
                 case SWF.DialogResult.No: return DialogResult.No;
-                case SWF.DialogResult.Abort: return DialogResult.Abort;
-                case SWF.DialogResult.Ignore: return DialogResult.Ignore;
-                case SWF.DialogResult.Retry: return DialogResult.Retry;
                 default: return DialogResult.None;
             }
         }

@@ -35,6 +35,7 @@ namespace Eto.Forms
             foreach (var gone in _adopted.Where(c => !current.Contains(c)).ToList())
             {
                 _adopted.Remove(gone);
+                if (gone.Parent != this) continue; // already moved into another container
                 NativeControl.Controls.Remove(gone.NativeControl);
                 gone.Parent = null;
                 gone.TriggerUnLoad();
@@ -110,7 +111,7 @@ namespace Eto.Forms
     {
         BorderType _border = BorderType.Bezel;
 
-        public Scrollable() : base(new SWF.Panel { AutoScroll = true, BorderStyle = SWF.BorderStyle.Fixed3D }) { }
+        public Scrollable() : base(new SWF.Panel { BorderStyle = SWF.BorderStyle.Fixed3D }) { }
 
         SWF.Panel Native => (SWF.Panel)NativeControl;
 
@@ -140,12 +141,17 @@ namespace Eto.Forms
         {
             if (Content == null) return;
             var content = Content.Measure();
-            var client = Native.ClientSize;
             int width = content.Width + Padding.Horizontal, height = content.Height + Padding.Vertical;
+            int frame = _border == BorderType.None ? 0 : _border == BorderType.Line ? 2 : 4;
+            bool scroll = width > Native.Width - frame || height > Native.Height - frame;
+            if (!scroll && Native.AutoScroll) // Mono keeps scroll bars shown unless told
+                Native.HorizontalScroll.Visible = Native.VerticalScroll.Visible = false;
+            Native.AutoScroll = scroll;
+            var client = Native.ClientSize;
             if (ExpandContentWidth) width = Math.Max(width, client.Width);
             if (ExpandContentHeight) height = Math.Max(height, client.Height);
-            Native.AutoScrollMinSize = new SD.Size(width, height);
-            var origin = Native.AutoScrollPosition;
+            if (scroll) Native.AutoScrollMinSize = new SD.Size(width, height);
+            var origin = scroll ? Native.AutoScrollPosition : SD.Point.Empty;
             Place(Content, origin.X + Padding.Left, origin.Y + Padding.Top, width - Padding.Horizontal, height - Padding.Vertical);
         }
     }

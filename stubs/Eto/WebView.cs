@@ -21,7 +21,7 @@ namespace Eto.Forms
     public class WebView : Control
     {
         readonly SWF.TextBox _address = new SWF.TextBox { Dock = SWF.DockStyle.Top };
-        readonly SWF.Label _page = new SWF.Label { Dock = SWF.DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleCenter, BackColor = System.Drawing.Color.White };
+        readonly SWF.Label _page = new SWF.Label { UseMnemonic = false, Dock = SWF.DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleCenter, BackColor = System.Drawing.Color.White };
         Uri _url;
 
         public WebView() : base(new SWF.Panel())

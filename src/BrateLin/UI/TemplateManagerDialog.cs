@@ -104,10 +104,6 @@ namespace BrateLin
             var template = SelectedTemplate;
             if (template == null) return;
 
-            if (System.Windows.Forms.MessageBox.Show(this, $"Delete the template \"{template.Name}\"?", "Delete Template",
-                    System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Warning) != System.Windows.Forms.DialogResult.Yes)
-                return;
-
             TemplateStorage.Delete(template.Id);
             RefreshList();
         }
