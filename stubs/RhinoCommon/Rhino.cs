@@ -39,7 +39,7 @@ namespace Rhino
 
         public static RhinoDoc ActiveDoc { get; internal set; }
 
-        public string Name { get; internal set; }
+        public string Name { get; }
         public uint RuntimeSerialNumber { get; } = _nextSerial++;
         public ViewTable Views { get; }
         public ObjectTable Objects { get; } = new ObjectTable();
