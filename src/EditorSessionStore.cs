@@ -74,39 +74,31 @@ namespace BrateLin
         private static void EnsureLoadedLocked()
         {
             if (_loaded) return;
-            _loaded = true;
             LoadFromDiskLocked();
+            _loaded = true;
         }
 
         private static void LoadFromDiskLocked()
         {
             if (!File.Exists(StoragePath)) return;
-            try
+            var json = File.ReadAllText(StoragePath, Encoding.UTF8);
+            var items = JsonConvert.DeserializeObject<List<EditorSession>>(json) ?? new List<EditorSession>();
+            foreach (var s in items)
             {
-                var json = File.ReadAllText(StoragePath, Encoding.UTF8);
-                var items = JsonConvert.DeserializeObject<List<EditorSession>>(json) ?? new List<EditorSession>();
-                foreach (var s in items)
-                {
-                    if (s == null || string.IsNullOrWhiteSpace(s.Id)) continue;
-                    if (s.Checkpoints == null) s.Checkpoints = new List<EditorCheckpoint>();
-                    Sessions[s.Id] = s;
-                }
+                if (s == null || string.IsNullOrWhiteSpace(s.Id)) continue;
+                if (s.Checkpoints == null) s.Checkpoints = new List<EditorCheckpoint>();
+                Sessions[s.Id] = s;
             }
-            catch { }
         }
 
         private static void SaveLocked()
         {
-            try
-            {
-                if (!Directory.Exists(StorageDir))
-                    Directory.CreateDirectory(StorageDir);
-                var json = JsonConvert.SerializeObject(
-                    Sessions.Values.OrderByDescending(s => s.UpdatedAtTicks).ToList(),
-                    Formatting.Indented);
-                File.WriteAllText(StoragePath, json, Encoding.UTF8);
-            }
-            catch { }
+            if (!Directory.Exists(StorageDir))
+                Directory.CreateDirectory(StorageDir);
+            var json = JsonConvert.SerializeObject(
+                Sessions.Values.OrderByDescending(s => s.UpdatedAtTicks).ToList(),
+                Formatting.Indented);
+            File.WriteAllText(StoragePath, json, Encoding.UTF8);
         }
     }
 

@@ -63,7 +63,7 @@ namespace BrateLin
 
         private static ImageCodecInfo GetJpegEncoder()
         {
-            var encoders = ImageCodecInfo.GetImageDecoders();
+            var encoders = ImageCodecInfo.GetImageEncoders();
             foreach (var enc in encoders)
             {
                 if (enc.FormatID == ImageFormat.Jpeg.Guid)

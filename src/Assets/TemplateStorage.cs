@@ -30,15 +30,8 @@ namespace BrateLin
             if (!File.Exists(StoragePath))
                 return new List<PromptTemplate>();
 
-            try
-            {
-                var json = File.ReadAllText(StoragePath, Encoding.UTF8);
-                return JsonConvert.DeserializeObject<List<PromptTemplate>>(json, JsonSettings) ?? new List<PromptTemplate>();
-            }
-            catch
-            {
-                return new List<PromptTemplate>();
-            }
+            var json = File.ReadAllText(StoragePath, Encoding.UTF8);
+            return JsonConvert.DeserializeObject<List<PromptTemplate>>(json, JsonSettings) ?? new List<PromptTemplate>();
         }
 
         public static void AddOrUpdate(PromptTemplate template)

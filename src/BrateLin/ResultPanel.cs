@@ -125,7 +125,8 @@ namespace BrateLin
                 if (e.KeyData == (Keys.Enter | Keys.Control))
                 {
                     e.Handled = true;
-                    _ = HandleRunOrUpdateClickAsync();
+                    if (_runButton!.Enabled)
+                        _ = HandleRunOrUpdateClickAsync();
                 }
             };
 
@@ -837,11 +838,10 @@ namespace BrateLin
             }
 
             var responseText = (item.ResponseText ?? string.Empty).Trim();
-            var lines = responseText
+            var allLines = responseText
                 .Replace("\r\n", "\n")
-                .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
-                .Take(10)
-                .ToList();
+                .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            var lines = allLines.Take(10).ToList();
 
             if (lines.Count == 0)
             {
@@ -856,7 +856,7 @@ namespace BrateLin
                 RhinoApp.WriteLine("  " + trimmedLine);
             }
 
-            if (responseText.Length > 1200)
+            if (allLines.Length > lines.Count)
             {
                 RhinoApp.WriteLine("  ... (truncated)");
             }
@@ -973,14 +973,12 @@ namespace BrateLin
             {
                 var persistedItems = ResultHistoryStorage.Load();
                 _historySection?.ReplaceItems(persistedItems);
+                _isRestoringHistory = false;
             }
             catch (Exception ex)
             {
+                // The flag stays set, so that the history file that could not be read is not overwritten.
                 RhinoApp.WriteLine("BrateLin: Failed to load history: " + ex.Message);
-            }
-            finally
-            {
-                _isRestoringHistory = false;
             }
         }
 

@@ -131,7 +131,7 @@ namespace BrateLin
 
     public class WebViewCommand : Rhino.Commands.Command
     {
-        public override string EnglishName => "AI";
+        public override string EnglishName => "WebView";
 
         protected override Rhino.Commands.Result RunCommand(RhinoDoc doc, Rhino.Commands.RunMode mode)
         {

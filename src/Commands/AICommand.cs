@@ -20,7 +20,7 @@ namespace BrateLin
             {
                 server.Start();
                 var url = server.GetEditorUrl("");
-                Process.Start(url);
+                Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
                 RhinoApp.WriteLine($"BrateLin: AI Editor opened in browser ({url}).");
             }
             else

@@ -28,6 +28,8 @@ namespace Eto.Forms
 
         public void Close() => Form.Close();
 
+        public void Dispose() => Form.Dispose();
+
         internal static SWF.IWin32Window OwnerOf(Control control) => control?.NativeControl.FindForm() ?? SWF.Form.ActiveForm;
 
         internal static DialogResult ToEto(SWF.DialogResult result)

@@ -7,7 +7,7 @@ namespace BrateLin.Tests
 {
     public class HistorySectionTests
     {
-        private static IEnumerable<SWF.Control> All(SWF.Control control) =>
+        internal static IEnumerable<SWF.Control> All(SWF.Control control) =>
             new[] { control }.Concat(control.Controls.Cast<SWF.Control>().SelectMany(All));
 
         [Fact]

@@ -43,6 +43,7 @@ namespace BrateLin.Tests
             Assert.True(TestHost.Ui(() => Panels.IsPanelVisible(WebViewPanel.PanelId)));
             var webView = TestHost.Ui(() => (Eto.Forms.WebView)((WebViewPanel)Program.OpenPanel("BrateLin AI")).Content);
             Assert.Contains("token=" + TestHost.ApiKey, webView.Url.ToString());
+            Assert.DoesNotContain("Unknown command", TestHost.Console(() => Program.Execute("WebView")));
         }
 
         private static string SendBridgeMessage(object message, params string[] corners)
@@ -86,8 +87,19 @@ namespace BrateLin.Tests
         public void GenerateShowsTheInvertedViewportAndPersistsHistory()
         {
             var panel = (ResultPanel)TestHost.Ui(() => Program.OpenPanel("Nano Banana"));
-            var run = TestHost.Ui(() => panel.RunPromptAsync("turn the lights off"));
+            var before = ResultHistoryStorage.Load().Count;
+            var run = TestHost.Ui(() =>
+            {
+                var running = panel.RunPromptAsync("turn the lights off");
+                // Ctrl+Enter while the generation runs starts no second one.
+                var prompt = HistorySectionTests.All(panel.NativeControl).OfType<System.Windows.Forms.TextBox>().Single(t => t.Multiline);
+                typeof(System.Windows.Forms.Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(prompt, new object[] { new System.Windows.Forms.KeyEventArgs(System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.Enter) });
+                return running;
+            });
             Assert.True(run.Wait(TimeSpan.FromSeconds(60)));
+            Thread.Sleep(1000);
+            Assert.Equal(before + 1, ResultHistoryStorage.Load().Count);
 
             var item = ResultHistoryStorage.Load().First();
             Assert.Equal("turn the lights off", item.Prompt);

@@ -32,14 +32,15 @@ namespace BrateLin.Tests
         }
 
         [Fact]
-        public void HistoryReadsTheLegacyArrayAndSurvivesACorruptFile()
+        public void HistoryReadsTheLegacyArrayAndReportsACorruptFile()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(HistoryFile));
             File.WriteAllText(HistoryFile, "[{\"id\":\"a\",\"timestamp\":\"2025-01-02T03:04:05\",\"prompt\":\"legacy\"}]");
             Assert.Equal("legacy", Assert.Single(ResultHistoryStorage.Load()).Prompt);
 
             File.WriteAllText(HistoryFile, "{ not json");
-            Assert.Empty(ResultHistoryStorage.Load());
+            Assert.ThrowsAny<JsonException>(() => ResultHistoryStorage.Load());
+            File.Delete(HistoryFile);
         }
 
         [Fact]
@@ -60,6 +61,11 @@ namespace BrateLin.Tests
             EditorSessionStore.Clear();
             Assert.Empty(EditorSessionStore.GetAll());
             Assert.Null(EditorSessionStore.Get("s1"));
+
+            // An unreadable file is reported, not taken for an empty store.
+            File.WriteAllText(file, "[{\"sessionId\":\"s3\"");
+            Assert.ThrowsAny<JsonException>(() => EditorSessionStore.GetAll());
+            File.Delete(file);
         }
 
         [Fact]
@@ -81,6 +87,12 @@ namespace BrateLin.Tests
 
             var saved = Assert.Single(JArray.Parse(File.ReadAllText(Path.Combine(BrateLinDir, "templates.json"))));
             Assert.Equal(("Evening", "golden hour", 1), ((string)saved["name"], (string)saved["promptText"], (int)saved["useCount"]));
+
+            // A file that can't be read is left as it is, not replaced by the new template alone.
+            File.WriteAllText(Path.Combine(BrateLinDir, "templates.json"), "[{\"id\":\"a\"");
+            Assert.ThrowsAny<JsonException>(() => TemplateStorage.AddOrUpdate(new PromptTemplate { Id = "c", Name = "Fog" }));
+            Assert.Equal("[{\"id\":\"a\"", File.ReadAllText(Path.Combine(BrateLinDir, "templates.json")));
+            File.Delete(Path.Combine(BrateLinDir, "templates.json"));
         }
     }
 }

@@ -48,46 +48,39 @@ namespace BrateLin
             if (!File.Exists(StoragePath))
                 return new List<ResultHistoryItem>();
 
-            try
+            var json = File.ReadAllText(StoragePath, System.Text.Encoding.UTF8);
+            var stored = ParseFile(json);
+
+            var results = new List<ResultHistoryItem>();
+            foreach (var storedItem in stored)
             {
-                var json = File.ReadAllText(StoragePath, System.Text.Encoding.UTF8);
-                var stored = ParseFile(json);
-
-                var results = new List<ResultHistoryItem>();
-                foreach (var storedItem in stored)
+                byte[] imageData = null;
+                string persistedImagePath = null;
+                if (!string.IsNullOrWhiteSpace(storedItem.ImageFileName))
                 {
-                    byte[] imageData = null;
-                    string persistedImagePath = null;
-                    if (!string.IsNullOrWhiteSpace(storedItem.ImageFileName))
+                    string imagePath = Path.Combine(ImagesDir, storedItem.ImageFileName);
+                    if (File.Exists(imagePath))
                     {
-                        string imagePath = Path.Combine(ImagesDir, storedItem.ImageFileName);
-                        if (File.Exists(imagePath))
-                        {
-                            imageData = File.ReadAllBytes(imagePath);
-                            persistedImagePath = imagePath;
-                        }
+                        imageData = File.ReadAllBytes(imagePath);
+                        persistedImagePath = imagePath;
                     }
-
-                    results.Add(new ResultHistoryItem
-                    {
-                        Id = string.IsNullOrWhiteSpace(storedItem.Id) ? Guid.NewGuid().ToString("N") : storedItem.Id,
-                        Timestamp = storedItem.Timestamp,
-                        Prompt = storedItem.Prompt ?? string.Empty,
-                        ResponseText = storedItem.ResponseText ?? string.Empty,
-                        MimeType = storedItem.MimeType,
-                        ErrorMessage = storedItem.ErrorMessage,
-                        IsStarred = storedItem.IsStarred,
-                        ImageData = imageData,
-                        PersistedImagePath = persistedImagePath
-                    });
                 }
 
-                return results.OrderByDescending(i => i.Timestamp).ToList();
+                results.Add(new ResultHistoryItem
+                {
+                    Id = string.IsNullOrWhiteSpace(storedItem.Id) ? Guid.NewGuid().ToString("N") : storedItem.Id,
+                    Timestamp = storedItem.Timestamp,
+                    Prompt = storedItem.Prompt ?? string.Empty,
+                    ResponseText = storedItem.ResponseText ?? string.Empty,
+                    MimeType = storedItem.MimeType,
+                    ErrorMessage = storedItem.ErrorMessage,
+                    IsStarred = storedItem.IsStarred,
+                    ImageData = imageData,
+                    PersistedImagePath = persistedImagePath
+                });
             }
-            catch
-            {
-                return new List<ResultHistoryItem>();
-            }
+
+            return results.OrderByDescending(i => i.Timestamp).ToList();
         }
 
         public static void SaveAll(IEnumerable<ResultHistoryItem> items)

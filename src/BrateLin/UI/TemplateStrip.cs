@@ -160,7 +160,11 @@ namespace BrateLin
                 LastUsedAt = DateTime.Now
             };
 
-            TemplateStorage.AddOrUpdate(template);
+            try { TemplateStorage.AddOrUpdate(template); }
+            catch (Exception ex)
+            {
+                Rhino.RhinoApp.WriteLine($"BrateLin: Failed to save template: {ex.Message}");
+            }
             RefreshList();
         }
 
@@ -199,7 +203,11 @@ namespace BrateLin
                 LastUsedAt = DateTime.Now
             };
 
-            TemplateStorage.AddOrUpdate(template);
+            try { TemplateStorage.AddOrUpdate(template); }
+            catch (Exception ex)
+            {
+                Rhino.RhinoApp.WriteLine($"BrateLin: Failed to save template: {ex.Message}");
+            }
             RefreshList();
         }
 
@@ -262,6 +270,7 @@ namespace BrateLin
             };
 
             dialog.ShowModal(ParentWindow);
+            dialog.Dispose();
 
             return string.IsNullOrWhiteSpace(result) ? null : result;
         }

@@ -120,7 +120,7 @@ namespace BrateLin
 
                 var sb = new StringBuilder();
                 sb.AppendLine("BrateLin Backend Debugger");
-                sb.AppendLine($"Timestamp: {DateTime.Now:u}");
+                sb.AppendLine($"Timestamp: {DateTime.UtcNow:u}");
                 sb.AppendLine();
 
                 // --- Environment ---
@@ -343,7 +343,7 @@ namespace BrateLin
                         request.Headers.Authorization =
                             new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", apiKey);
                     }
-                    var response = await Http.SendAsync(request).ConfigureAwait(true);
+                    using var response = await Http.SendAsync(request).ConfigureAwait(true);
                     string body = await response.Content.ReadAsStringAsync().ConfigureAwait(true);
                     sb.AppendLine($"HTTP: {(int)response.StatusCode} {response.StatusCode}");
                     if (response.StatusCode == HttpStatusCode.OK)
@@ -416,7 +416,7 @@ namespace BrateLin
                         sb.AppendLine("TCP connect to 127.0.0.1:17171: OK");
                         try
                         {
-                            var response = await Http.GetAsync("http://127.0.0.1:17171/").ConfigureAwait(true);
+                            using var response = await Http.GetAsync("http://127.0.0.1:17171/").ConfigureAwait(true);
                             sb.AppendLine($"HTTP GET /: {(int)response.StatusCode} {response.StatusCode}");
                             sb.AppendLine("Insight: editor server is running and responding.");
                         }
