@@ -132,7 +132,7 @@ namespace BrateLin
             instance.SaveSettings();
         }
 
-        // Local config: %APPDATA%\ArchiHacksRhino\config.txt.
+        // Local config: %APPDATA%\BrateLinRhino\config.txt.
         private static string ReadLocalKey()
         {
             try

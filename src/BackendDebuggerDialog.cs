@@ -492,21 +492,21 @@ namespace BrateLin
         private static void AppendStorageCheck(StringBuilder sb)
         {
             AppendSection(sb, "Disk & Storage");
-            string ahDir = Path.Combine(
+            string appDataDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrateLin");
-            string historyDir = Path.Combine(ahDir, "history");
+            string historyDir = Path.Combine(appDataDir, "history");
             string imagesDir = Path.Combine(historyDir, "images");
             string historyFile = Path.Combine(historyDir, "history.json");
-            string templatesFile = Path.Combine(ahDir, "templates.json");
+            string templatesFile = Path.Combine(appDataDir, "templates.json");
 
-            sb.AppendLine($"AppData dir: {ahDir}");
-            sb.AppendLine($"Dir exists:  {Directory.Exists(ahDir)}");
+            sb.AppendLine($"AppData dir: {appDataDir}");
+            sb.AppendLine($"Dir exists:  {Directory.Exists(appDataDir)}");
 
             try
             {
-                if (!Directory.Exists(ahDir))
-                    Directory.CreateDirectory(ahDir);
-                string testFile = Path.Combine(ahDir, ".diag_write_test");
+                if (!Directory.Exists(appDataDir))
+                    Directory.CreateDirectory(appDataDir);
+                string testFile = Path.Combine(appDataDir, ".diag_write_test");
                 File.WriteAllText(testFile, "test");
                 File.Delete(testFile);
                 sb.AppendLine("Write test:  OK");
@@ -523,7 +523,7 @@ namespace BrateLin
 
             try
             {
-                string root = Path.GetPathRoot(ahDir);
+                string root = Path.GetPathRoot(appDataDir);
                 if (!string.IsNullOrEmpty(root))
                 {
                     var drive = new DriveInfo(root);
