@@ -400,7 +400,7 @@ namespace BrateLin
             if (_modelDropDown == null) return;
 
             var modelKey = (_modelDropDown.SelectedValue as ListItem)?.Key;
-            bool isGemini = modelKey == "gemini-3.1-flash-image-preview";
+            bool isGeminiFlash = modelKey == "gemini-3.1-flash-image-preview";
             bool isOpenAI = modelKey == "gpt-image-2";
 
             var settings = BrateLinPlugin.Instance?.Settings;
@@ -419,7 +419,7 @@ namespace BrateLin
             else
             {
                 _sizeDropDown.Items.Add(new ListItem { Key = "auto", Text = "Auto" });
-                if (isGemini) _sizeDropDown.Items.Add(new ListItem { Key = "512", Text = "512px" });
+                if (isGeminiFlash) _sizeDropDown.Items.Add(new ListItem { Key = "512", Text = "512px" });
                 _sizeDropDown.Items.Add(new ListItem { Key = "1K", Text = "1K" });
                 _sizeDropDown.Items.Add(new ListItem { Key = "2K", Text = "2K" });
             }
@@ -443,7 +443,7 @@ namespace BrateLin
                 _aspectRatioDropDown.Items.Add(new ListItem { Key = "9:16", Text = "9:16 Vertical" });
                 _aspectRatioDropDown.Items.Add(new ListItem { Key = "4:3", Text = "4:3 Standard" });
                 _aspectRatioDropDown.Items.Add(new ListItem { Key = "3:4", Text = "3:4 Portrait" });
-                if (isGemini)
+                if (isGeminiFlash)
                 {
                     _aspectRatioDropDown.Items.Add(new ListItem { Key = "1:4", Text = "1:4" });
                     _aspectRatioDropDown.Items.Add(new ListItem { Key = "4:1", Text = "4:1" });
