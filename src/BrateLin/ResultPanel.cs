@@ -460,7 +460,7 @@ namespace BrateLin
             {
                 for (int i = 0; i < _sizeDropDown.Items.Count; i++)
                 {
-                    if (((ListItem)_sizeDropDown.Items[i]).Key == targetSize) sizeIdx = i;
+                    if (_sizeDropDown.Items[i].Key == targetSize) sizeIdx = i;
                 }
             }
             if (sizeIdx == 0) sizeIdx = GetSettingIndex(settings, "ImageSize", _sizeDropDown.Items, 0);
@@ -471,7 +471,7 @@ namespace BrateLin
             {
                 for (int i = 0; i < _aspectRatioDropDown.Items.Count; i++)
                 {
-                    if (((ListItem)_aspectRatioDropDown.Items[i]).Key == targetRatio) ratioIdx = i;
+                    if (_aspectRatioDropDown.Items[i].Key == targetRatio) ratioIdx = i;
                 }
             }
             if (ratioIdx == 0) ratioIdx = GetSettingIndex(settings, "AspectRatio", _aspectRatioDropDown.Items, 0);
@@ -484,7 +484,7 @@ namespace BrateLin
             string val = settings.GetString(key, string.Empty);
             for (int i = 0; i < items.Count; i++)
             {
-                if (((ListItem)items[i]).Key == val) return i;
+                if (items[i].Key == val) return i;
             }
             return defaultIndex;
         }
@@ -1281,7 +1281,7 @@ namespace BrateLin
         private void HandleRhinoIdle(object? sender, EventArgs e)
         {
             var currentDocument = RhinoDoc.ActiveDoc;
-            var currentSerial = (uint)(currentDocument?.RuntimeSerialNumber ?? 0);
+            var currentSerial = currentDocument?.RuntimeSerialNumber ?? 0;
             if (currentSerial == _lastActiveDocumentSerialNumber)
             {
                 return;
@@ -1382,7 +1382,7 @@ namespace BrateLin
         protected override void OnLoadComplete(EventArgs e)
         {
             base.OnLoadComplete(e);
-            _lastActiveDocumentSerialNumber = (uint)(RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0);
+            _lastActiveDocumentSerialNumber = RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0;
             RhinoApp.Idle += HandleRhinoIdle;
 
             Application.Instance.AsyncInvoke(() =>
